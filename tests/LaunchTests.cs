@@ -23,7 +23,7 @@ namespace PrimeBooster.Tests
             {
                 string err=p.StandardError.ReadToEnd();
                 Assert.True(p.WaitForExit(60000));
-                byte[] log=File.ReadAllBytes(LogFile);
+                byte[] log=File.Exists(LogFile) ? File.ReadAllBytes(LogFile) : new byte[0];
                 return Tuple.Create(p.ExitCode, err, Encoding.UTF8.GetString(log, (int)before, log.Length-(int)before));
             }
         }
@@ -73,8 +73,7 @@ namespace PrimeBooster.Tests
         public void SplashShotWritesThePicture()
         {
             string png=Path.Combine(TempDir(), "s.png");
-            var info=new ProcessStartInfo("mono", "\""+Path.Combine(Dir, "PrimeBooster.exe")+"\" --splash-shot "+png){UseShellExecute=false};
-            using (var p=Process.Start(info)) { Assert.True(p.WaitForExit(60000)); Assert.Equal(0, p.ExitCode); }
+            Assert.Equal(0, Run("--splash-shot "+png).Item1);
             using (var shot=new Bitmap(png))
             {
                 Assert.Equal(new Size(480, 260), shot.Size);
