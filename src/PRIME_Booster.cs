@@ -22,9 +22,9 @@ namespace PrimeBooster
         public static string Log(string s)
         {
             try {
-                string bd = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PrimeBooster");
-                Directory.CreateDirectory(bd);
-                File.AppendAllText(Path.Combine(bd, "primebooster.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  [HOST] " + s + Environment.NewLine, new UTF8Encoding(false));
+                string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PrimeBooster");
+                Directory.CreateDirectory(dir);
+                File.AppendAllText(Path.Combine(dir, "primebooster.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  [HOST] " + s + Environment.NewLine, new UTF8Encoding(false));
             } catch {}
             return s;
         }
