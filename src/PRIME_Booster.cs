@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -141,13 +140,13 @@ namespace PrimeBooster
                 // The UseCurrentThread and STA options are set on both the session state and the
                 // runspace, so Invoke runs the script on this STA thread.
                 object threadOptions=Enum.Parse(ptoType,"UseCurrentThread");
-                issType.GetProperty("ApartmentState").SetValue(iss, System.Threading.ApartmentState.STA, null);
+                issType.GetProperty("ApartmentState").SetValue(iss, ApartmentState.STA, null);
                 issType.GetProperty("ThreadOptions").SetValue(iss, threadOptions, null);
                 rs=sma.GetType("System.Management.Automation.Runspaces.RunspaceFactory", true)
                     .GetMethod("CreateRunspace",new Type[]{issType}).Invoke(null, new object[]{iss});
                 Type rsType=rs.GetType();
                 rsType.GetProperty("ThreadOptions").SetValue(rs, threadOptions, null);
-                rsType.GetProperty("ApartmentState").SetValue(rs, System.Threading.ApartmentState.STA, null);
+                rsType.GetProperty("ApartmentState").SetValue(rs, ApartmentState.STA, null);
                 rsType.GetMethod("Open", Type.EmptyTypes).Invoke(rs, null);
                 psType=sma.GetType("System.Management.Automation.PowerShell", true);
                 ps=psType.GetMethod("Create", Type.EmptyTypes).Invoke(null, null);
@@ -157,7 +156,7 @@ namespace PrimeBooster
             {
                 // Reflection wraps failures in TargetInvocationException. The inner exception
                 // carries the real type and message.
-                Exception failure=e is System.Reflection.TargetInvocationException ? (e.InnerException ?? e) : e;
+                Exception failure=e is TargetInvocationException ? (e.InnerException ?? e) : e;
                 return ReportStartupFailure(args, failure.GetType().Name+": "+failure.Message);
             }
 
@@ -193,12 +192,12 @@ namespace PrimeBooster
                 System.Collections.IEnumerable err=streams.GetType().GetProperty("Error").GetValue(streams,null) as System.Collections.IEnumerable;
                 int n=0;
                 // Any error record sets code 1, but only the first five are logged.
-                if (err!=null) foreach (object e in err){ code=1; if (n++<5) AppHost.Log("ошибка: "+(e==null?null:e.ToString())); }
+                if (err!=null) foreach (object e in err){ code=1; if (n++<5) Log("ошибка: "+(e==null?null:e.ToString())); }
             }
             catch (Exception ex)
             {
-                Exception failure=ex is System.Reflection.TargetInvocationException ? (ex.InnerException ?? ex) : ex;
-                AppHost.Log("программа остановилась: "+failure.GetType().Name+": "+failure.Message);
+                Exception failure=ex is TargetInvocationException ? (ex.InnerException ?? ex) : ex;
+                Log("программа остановилась: "+failure.GetType().Name+": "+failure.Message);
                 code=1;
             }
             // The splash learns the outcome before the process ends. Its failure must not change
